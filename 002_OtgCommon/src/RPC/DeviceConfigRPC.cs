@@ -72,13 +72,8 @@ namespace OtgCommon.RPC
             
             JsonTextReader responseReader = new JsonTextReader(new StringReader(responseText)); 
             JSchemaValidatingReader responseValidatedReader = new JSchemaValidatingReader(responseReader);
-            // CodeBase is a URI, so the directory part begins with a "file:" prefix that must be
-            // stripped before the path can be used with File.Exists.
-            string schemaPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase), DEVICE_CONFIG_RESPONSE_SCHEMA_FILE);
-            if (schemaPath.StartsWith("file:\\"))
-            {
-                schemaPath = schemaPath.Substring("file:\\".Length);
-            }
+            // Location is a plain file path, so the schema is found beside this assembly.
+            string schemaPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), DEVICE_CONFIG_RESPONSE_SCHEMA_FILE);
             DeviceConfigResponse deviceConfigResponse = null;
             if (File.Exists(schemaPath))
             {
