@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using NLog;
 using System.ServiceProcess;
 using System.IO;
+using OtgCommon.Exceptions;
 
 namespace ConfigurationGrabber.Unbound
 {
