@@ -2,7 +2,7 @@
 """A stand-in for the management server's DNS echo, on UDP 127.0.0.1:53 (or the given port).
 
 It answers an A query with the address that the query came from, which the device takes as its
-public address; any other query gets a reply with no records.
+public address; any other query gets a reply with no records. It prints its port once it listens.
 """
 import socket
 import struct
@@ -10,6 +10,7 @@ import sys
 
 sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
 sock.bind(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 53))
+print(sock.getsockname()[1], flush=True)
 while True:
     query, client = sock.recvfrom(512)
     ident, flags = struct.unpack(">HH", query[:4])
