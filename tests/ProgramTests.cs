@@ -50,17 +50,29 @@ namespace Tests
         }
 
         [Fact]
-        public void AnUninstallActionRunsTheUninstallerAndEndsTheRun()
+        public void ActionsRunTheirProgramAndEndTheRun()
         {
-            var reply = StandIns.SampleReply();
-            reply["result"]["actions"]["uninstall"] = true;
-            using (var server = new Server(reply))
+            var installers = Directory.CreateTempSubdirectory("installers").FullName;
+            File.WriteAllText(Path.Combine(installers, "setup.exe"), "#!/bin/sh\necho setup.exe ran with $@\n");
+            using (var server = new Server(new JObject(), installers))
             {
-                var work = StandIns.NewWork(server.Port);
-                var (exitCode, output) = StandIns.RunProgram(work, Arguments);
-                Assert.Equal((int)ExitCode.Success, exitCode);
-                Assert.Contains("uninstall.exe ran", output);
-                Assert.False(File.Exists(Path.Combine(work, "settings.json")));
+                var upgrade = new { url = $"http://127.0.0.1:{server.Port}/setup.exe", args = "--quiet", version = "99.0" };
+                var cases = new[]
+                {
+                    (JObject.FromObject(new { upgrade }), "setup.exe ran with --quiet"),
+                    (new JObject { ["uninstall"] = true }, "uninstall.exe ran")
+                };
+                foreach (var (actions, said) in cases)
+                {
+                    var reply = StandIns.SampleReply();
+                    reply["result"]["actions"] = actions;
+                    server.Reply(reply);
+                    var work = StandIns.NewWork(server.Port);
+                    var (exitCode, output) = StandIns.RunProgram(work, Arguments);
+                    Assert.Equal((int)ExitCode.Success, exitCode);
+                    Assert.Contains(said, output);
+                    Assert.False(File.Exists(Path.Combine(work, "settings.json")));
+                }
             }
         }
 

@@ -99,22 +99,30 @@ namespace Tests
     }
 
     /// <summary>
-    /// The management server's stand-in, answering with reply; Requests reads what it was sent.
+    /// The management server's stand-in, answering with reply; NextRequest reads what it was sent.
     /// </summary>
     sealed class Server : IDisposable
     {
         private readonly Process _process;
+        private readonly string _replyFile = Path.GetTempFileName();
 
         public Server(JToken reply, string folder = ".")
         {
             StandIns.EnsureDnsEcho();
-            var replyFile = Path.GetTempFileName();
-            File.WriteAllText(replyFile, reply.ToString());
-            _process = StandIns.Start("python3", Path.Combine(StandIns.Stubs, "management_server.py"), "0", replyFile, folder);
+            Reply(reply);
+            _process = StandIns.Start("python3", Path.Combine(StandIns.Stubs, "management_server.py"), "0", _replyFile, folder);
             Port = int.Parse(_process.StandardOutput.ReadLine());
         }
 
         public int Port { get; }
+
+        /// <summary>
+        /// The stand-in reads its reply file at each request.
+        /// </summary>
+        public void Reply(JToken reply)
+        {
+            File.WriteAllText(_replyFile, reply.ToString());
+        }
 
         public JObject NextRequest()
         {
