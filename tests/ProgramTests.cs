@@ -39,18 +39,27 @@ namespace Tests
         }
 
         [Fact]
-        public void AnErrorReplyAndAnUnreachableServerFail()
+        public void FailuresGiveTheirExitCodes()
         {
-            var reply = JObject.Parse("{\"jsonrpc\": \"2.0\", \"id\": 0, \"error\": {\"code\": 1, \"message\": \"no\"}}");
-            using (var server = new Server(reply))
+            using (var server = new Server(JObject.Parse("{\"jsonrpc\": \"2.0\", \"id\": 0, \"error\": {\"code\": 1, \"message\": \"no\"}}")))
             {
                 Assert.Equal((int)ExitCode.ServerError, StandIns.RunProgram(StandIns.NewWork(server.Port), Arguments).Item1);
+
+                var reply = StandIns.SampleReply();
+                reply["result"]["filters"][0]["resolvers"] = "203.0.113.53";
+                server.Reply(reply);
+                Assert.Equal((int)ExitCode.DeviceConfigValidationError, StandIns.RunProgram(StandIns.NewWork(server.Port), Arguments).Item1);
+
+                server.Reply(StandIns.SampleReply());
+                var work = StandIns.NewWork(server.Port);
+                File.Delete(Path.Combine(work, "CalriVo Cloud OTG", "Unbound", "service.conf.origin"));
+                Assert.Equal((int)ExitCode.DistributionFailed, StandIns.RunProgram(work, Arguments).Item1);
             }
             Assert.Equal((int)ExitCode.NetworkFailed, StandIns.RunProgram(StandIns.NewWork(9), Arguments).Item1);
         }
 
         [Fact]
-        public void ActionsRunTheirProgramAndEndTheRun()
+        public void ActionsRunAndEndTheRun()
         {
             var installers = Directory.CreateTempSubdirectory("installers").FullName;
             File.WriteAllText(Path.Combine(installers, "setup.exe"), "#!/bin/sh\necho setup.exe ran with $@\n");
@@ -59,17 +68,18 @@ namespace Tests
                 var upgrade = new { url = $"http://127.0.0.1:{server.Port}/setup.exe", args = "--quiet", version = "99.0" };
                 var cases = new[]
                 {
-                    (JObject.FromObject(new { upgrade }), "setup.exe ran with --quiet"),
-                    (new JObject { ["uninstall"] = true }, "uninstall.exe ran")
+                    (JObject.FromObject(new { upgrade }), ExitCode.Success, "setup.exe ran with --quiet"),
+                    (new JObject { ["uninstall"] = true }, ExitCode.Success, "uninstall.exe ran"),
+                    (new JObject { ["shutdown"] = true }, ExitCode.ActionFailed, "unbound is Stopped, not Running")
                 };
-                foreach (var (actions, said) in cases)
+                foreach (var (actions, expected, said) in cases)
                 {
                     var reply = StandIns.SampleReply();
                     reply["result"]["actions"] = actions;
                     server.Reply(reply);
                     var work = StandIns.NewWork(server.Port);
                     var (exitCode, output) = StandIns.RunProgram(work, Arguments);
-                    Assert.Equal((int)ExitCode.Success, exitCode);
+                    Assert.Equal((int)expected, exitCode);
                     Assert.Contains(said, output);
                     Assert.False(File.Exists(Path.Combine(work, "settings.json")));
                 }
