@@ -17,7 +17,7 @@ dotnet build "$root/001_ConfigurationGrabber" -v q -nologo > /dev/null
 coproc server { exec python3 "$stubs/management_server.py" 0 "$reply" "$work"; }
 trap 'kill $server_PID $echo_pid 2> /dev/null' EXIT
 read -r port <&"${server[0]}"
-python3 "$stubs/dns_echo.py" & echo_pid=$!
+python3 "$stubs/dns_echo.py" > /dev/null & echo_pid=$!
 echo "{\"rpc_url\": \"http://127.0.0.1:$port\", \"device_key\": \"sample-device-key\", \"location_name\": \"roaming\"}" \
     > "$work/master_config.json"
 
