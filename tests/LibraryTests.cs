@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -168,6 +173,54 @@ namespace Tests
             var prober = new ExternalIpProberDnsEcho("http://127.0.0.1:8080/path");
             Assert.Equal("127.0.0.1", await prober.GetExternalIp(0));
             await Assert.ThrowsAsync<ArgumentException>(() => prober.GetExternalIp(1));
+        }
+    }
+
+    public class ExternalIPProberIPAgentEchoTests
+    {
+        /// <summary>
+        /// Answers one HTTPS request on 127.0.0.1:7771 with body, under a self-signed certificate
+        /// that this test process accepts.
+        /// </summary>
+        private static async Task Answer(TcpListener listener, string body)
+        {
+            var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            using (var client = await listener.AcceptTcpClientAsync())
+            using (var tls = new SslStream(client.GetStream()))
+            {
+                await tls.AuthenticateAsServerAsync(certificate);
+                var reader = new StreamReader(tls);
+                while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+                {
+                }
+                var response = $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}";
+                await tls.WriteAsync(System.Text.Encoding.ASCII.GetBytes(response));
+            }
+        }
+
+        [Fact]
+        public async Task TheHttpsEchoGivesTheAddressOfTheWantedFamilyOnly()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            var listener = new TcpListener(IPAddress.Loopback, 7771);
+            listener.Start();
+            try
+            {
+                var prober = new ExternalIPProberIPAgentEcho("http://127.0.0.1:8080");
+                foreach (var (body, family, expected) in new[] { ("198.51.100.7\n", 0, "198.51.100.7"), ("198.51.100.7", 1, null), ("<b>no</b>", 0, null) })
+                {
+                    var answer = Answer(listener, body);
+                    Assert.Equal(expected, await prober.GetExternalIp(family));
+                    await answer;
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                ServicePointManager.ServerCertificateValidationCallback = null;
+            }
         }
     }
 
