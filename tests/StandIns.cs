@@ -31,13 +31,20 @@ namespace Tests
             return Path.Combine(dir, "stubs");
         }
 
-        public static Process Start(string file, params string[] args)
+        private static ProcessStartInfo Info(string file, string[] args)
         {
-            var info = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+            var info = new ProcessStartInfo(file) { RedirectStandardOutput = true };
             foreach (var arg in args)
             {
                 info.ArgumentList.Add(arg);
             }
+            return info;
+        }
+
+        public static Process Start(string file, params string[] args)
+        {
+            var info = Info(file, args);
+            info.RedirectStandardError = true;
             return Process.Start(info);
         }
 
@@ -82,12 +89,9 @@ namespace Tests
         /// </summary>
         public static (int, string) RunProgram(string work, params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ConfigurationGrabber.dll"));
-            foreach (var arg in args)
-            {
-                info.ArgumentList.Add(arg);
-            }
+            var info = Info("dotnet", args);
+            info.ArgumentList.Insert(0, Path.Combine(AppContext.BaseDirectory, "ConfigurationGrabber.dll"));
+            info.WorkingDirectory = work;
             info.Environment["TMPDIR"] = Path.Combine(work, "tmp");
             using (var program = Process.Start(info))
             {

@@ -39,11 +39,7 @@ namespace Newtonsoft.Json.Schema
             If = Sub(json["if"]);
             Then = Sub(json["then"]);
             Else = Sub(json["else"]);
-            Items = json["items"] is JArray items ? List(items) : new List<JSchema>();
-            if (json["items"] is JObject item)
-            {
-                Items.Add(new JSchema(item));
-            }
+            Items = json["items"] is JObject item ? new List<JSchema> { new JSchema(item) } : List(json["items"]);
             AllOf = List(json["allOf"]);
             AnyOf = List(json["anyOf"]);
             OneOf = List(json["oneOf"]);
