@@ -260,7 +260,8 @@ namespace Tests
 
             File.WriteAllText(backup, "broken");
             new SafeWrite(_target).Recover(path => false);
-            Assert.False(File.Exists(_target));
+            Assert.Equal("whole", File.ReadAllText(_target));
+            Assert.False(File.Exists(backup));
         }
     }
 

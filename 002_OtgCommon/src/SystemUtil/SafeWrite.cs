@@ -101,7 +101,7 @@ namespace OtgCommon.SystemUtil
                 return;
             }
 
-            // If the backup fails the check, the target is deleted too and neither file is left.
+            // A backup that fails the check is dropped and the target is kept.
             if(isFileValid(_backupPath))
             {
                 _logger.Info("Backup file is valid. Restore");
@@ -111,7 +111,7 @@ namespace OtgCommon.SystemUtil
             }
             else
             {
-                File.Delete(_targetPath);
+                File.Delete(_backupPath);
                 return;
             }
         }
