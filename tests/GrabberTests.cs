@@ -60,6 +60,7 @@ namespace Tests
                 new Filter { Domain = "bad.example", Rule = "not a rule", Resolvers = new[] { "203.0.113.5" } },
                 new Filter { Domain = "static.example", Resolvers = new string[0], ResolveAs = new[] { "192.0.2.9" } },
                 new Filter { Domain = "system.example", Resolvers = new string[0] },
+                new Filter { Domain = "unlisted.example" },
             }
         };
 
@@ -78,7 +79,8 @@ namespace Tests
             Assert.Equal(new[]
             {
                 "in-addr.arpa=192.0.2.53", "ip6.arpa=2001:db8::1",
-                ".=203.0.113.53", "corp.example=203.0.113.2", "system.example=192.0.2.53"
+                ".=203.0.113.53", "corp.example=203.0.113.2", "system.example=192.0.2.53",
+                "unlisted.example=192.0.2.53"
             }, Build(systemDns, true, false));
         }
 
@@ -86,7 +88,8 @@ namespace Tests
         public void ReverseZonesOnlyForTheSystemServersFamilies()
         {
             var zones = Build(new List<IPAddress> { IPAddress.Parse("2001:db8::1") }, false, true);
-            Assert.Equal(new[] { "ip6.arpa=2001:db8::1", ".=2001:db8::53", "corp.example=", "system.example=2001:db8::1" }, zones);
+            Assert.Equal(new[] { "ip6.arpa=2001:db8::1", ".=2001:db8::53", "corp.example=", "system.example=2001:db8::1",
+                "unlisted.example=2001:db8::1" }, zones);
         }
     }
 
@@ -117,6 +120,8 @@ namespace Tests
             Assert.Equal("server:\n log-queries: yes\n use-syslog: no\n" + zone, await Create("server:\n log-queries: no\n"));
             Assert.Equal("remote-control:\n enable: yes\nserver:\n use-syslog: no\n log-queries: yes\n" + zone,
                 await Create("remote-control:\n enable: yes\n"));
+            Assert.Equal("server:\n # use-syslog: yes\n # log-queries: no\n use-syslog: no\n log-queries: yes\n" + zone,
+                await Create("server:\n # use-syslog: yes\n # log-queries: no\n"));
         }
 
         [Fact]
@@ -217,6 +222,10 @@ namespace Tests
                 Assert.True(control.StartService());
                 Assert.True(control.IsServiceRunning());
                 Assert.False(control.StartService());
+                Assert.True(control.RestartService());
+                Assert.True(control.IsServiceRunning());
+
+                Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("service").FullName);
                 Assert.True(control.RestartService());
                 Assert.True(control.IsServiceRunning());
             }

@@ -13,7 +13,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string _name;
         private readonly string _stateFile;
@@ -36,6 +36,23 @@ namespace System.ServiceProcess
         public void Stop()
         {
             Change(ServiceControllerStatus.Running, ServiceControllerStatus.Stopped);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var deadline = DateTime.Now + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.Now > deadline)
+                {
+                    throw new TimeoutException($"Service {_name} did not reach {desiredStatus}.");
+                }
+                Threading.Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
         }
 
         private void Change(ServiceControllerStatus from, ServiceControllerStatus to)

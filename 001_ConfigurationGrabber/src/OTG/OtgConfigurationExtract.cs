@@ -193,10 +193,10 @@ namespace ConfigurationGrabber.OTG
                 }
                 else
                 {
-                    // IPAddress.Parse throws on a malformed entry, which aborts the whole extract;
-                    // filters with only IPv6 addresses are left out.
+                    // Entries that are not addresses are skipped; filters with only IPv6 addresses
+                    // are left out.
                     string ip = f.ResolveAs.FirstOrDefault(addr =>
-                        IPAddress.Parse(addr).AddressFamily == AddressFamily.InterNetwork);
+                        IPAddress.TryParse(addr, out var parsed) && parsed.AddressFamily == AddressFamily.InterNetwork);
                     if (ip != null)
                     {
                         sdl.Add(new OtgConfiguration.StaticDomain { Domain = f.Domain, IP = ip });

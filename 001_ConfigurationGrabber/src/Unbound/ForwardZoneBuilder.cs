@@ -230,8 +230,7 @@ namespace ConfigurationGrabber.Unbound
         private DeviceConfig.Filter ProcessFilter(DeviceConfig.Filter filter)
         {
             string[] resolvers = filter.Resolvers;
-            // Throws if Resolvers is null; only an empty array falls back.
-            if (resolvers.Length == 0)
+            if (resolvers == null || resolvers.Length == 0)
             {
                 resolvers = this.systemDNSSettings;
             }

@@ -172,8 +172,8 @@ namespace ConfigurationGrabber.Unbound
             // such as "remote-control:".
             var sectionRegex = new Regex(@"^[\w-]+:$");
             var trueFalseRegex = new Regex(@"(yes|no)", RegexOptions.IgnoreCase);
-            var useSyslogRegex = new Regex(@"\s+use-syslog: (yes|no)");
-            var logQueriesRegex = new Regex(@"\s+log-queries: (yes|no)");
+            var useSyslogRegex = new Regex(@"^\s+use-syslog: (yes|no)");
+            var logQueriesRegex = new Regex(@"^\s+log-queries: (yes|no)");
 
             return await new SafeWrite(configFilePath).Write(async (FileStream fs) =>
             {
@@ -236,7 +236,7 @@ namespace ConfigurationGrabber.Unbound
                             hasUseSyslogLine = true;
                             // Only the yes/no word is swapped, so indentation and the rest of the
                             // line are kept.
-                            toWrite = trueFalseRegex.Replace(i, (uc.UseSyslog ? "yes" : "no"));
+                            toWrite = trueFalseRegex.Replace(i, (uc.UseSyslog ? "yes" : "no"), 1);
                             _logger.Trace($"line changed to: {toWrite}");
                         }
                         else if (logQueriesRegex.IsMatch(i))
@@ -247,7 +247,7 @@ namespace ConfigurationGrabber.Unbound
                                 throw new ArgumentException("only one log-queries field can exist in unbound config file.");
                             }
                             hasLogQueriesLine = true;
-                            toWrite = trueFalseRegex.Replace(i, (uc.LogQueries ? "yes" : "no"));
+                            toWrite = trueFalseRegex.Replace(i, (uc.LogQueries ? "yes" : "no"), 1);
                             _logger.Trace($"line changed to: {toWrite}");
                         }
                     }

@@ -62,7 +62,7 @@ namespace ConfigurationGrabber.Unbound
             {
                 args += " " + parameter;
             }
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo =
                 {
@@ -93,7 +93,7 @@ namespace ConfigurationGrabber.Unbound
 
         public bool IsServiceRunning()
         {
-            var service = new ServiceController("unbound");
+            using var service = new ServiceController("unbound");
             // StartPending counts as running so a start already in progress is not requested
             // again.
             var running =  service.Status == ServiceControllerStatus.Running ||
@@ -106,7 +106,7 @@ namespace ConfigurationGrabber.Unbound
             var success = false;
             try
             {
-                var service = new ServiceController("unbound");
+                using var service = new ServiceController("unbound");
                 service.Start();
                 success = true;
             }
@@ -122,10 +122,14 @@ namespace ConfigurationGrabber.Unbound
             var success = false;
             try
             {
-                var service = new ServiceController("unbound");
-                // Stop and Start return without waiting, so Start can fail while the service is
-                // still stopping; that is logged and reported as false.
-                service.Stop();
+                using var service = new ServiceController("unbound");
+                // A stopped service is only started; a running one is stopped and waited for first,
+                // since Stop returns before the service has stopped.
+                if (service.Status != ServiceControllerStatus.Stopped)
+                {
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                }
                 service.Start();
                 success = true;
             }

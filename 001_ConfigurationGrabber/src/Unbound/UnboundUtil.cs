@@ -50,12 +50,11 @@ namespace ConfigurationGrabber.Unbound
                 foreach (char c in locationTag)
                 {
                     // Each character is written as its code in hex, for example "A" gives "41";
-                    // codes above 0xFF give more than two digits and make the tag longer.
-                    sb.AppendFormat("{0:x2}", (int)c);
+                    // a code above 0xFF is written as "?" so it too takes two digits.
+                    sb.AppendFormat("{0:x2}", (int)(c > 0xFF ? '?' : c));
                 }
             
-            // Pads with "00" pairs so the location part is always 128 characters for characters up
-            // to 0xFF.
+            // Pads with "00" pairs so the location part is always 128 characters.
             for (var i = locationTag.Length; i < 64; ++i)
             {
                 sb.Append("00");
