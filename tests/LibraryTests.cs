@@ -91,9 +91,13 @@ namespace Tests
             ""properties"": {
                 ""mode"": { ""type"": ""string"", ""default"": ""auto"" },
                 ""nested"": { ""properties"": { ""a"": { ""type"": ""integer"", ""default"": 1 } } },
-                ""list"": { ""type"": ""array"", ""default"": [1, 2] }
+                ""list"": { ""type"": ""array"", ""default"": [1, 2] },
+                ""ratio"": { ""type"": ""number"", ""default"": 1 }
             },
-            ""allOf"": [ { ""properties"": { ""b"": { ""type"": ""integer"", ""default"": 2 } } } ],
+            ""allOf"": [
+                { ""properties"": { ""b"": { ""type"": ""integer"", ""default"": 2 } } },
+                { ""if"": { ""required"": [""port""] }, ""else"": { ""properties"": { ""c"": { ""default"": 3 } } } }
+            ],
             ""if"": { ""properties"": { ""mode"": { ""enum"": [""manual""] } } },
             ""then"": { ""properties"": { ""port"": { ""type"": ""integer"", ""default"": 53 } } },
             ""else"": { ""properties"": { ""port"": { ""type"": ""integer"", ""default"": 0 } } }
@@ -119,10 +123,15 @@ namespace Tests
         [Fact]
         public void GivenValuesStayAndThenApplies()
         {
-            var filled = Fill("{\"mode\": \"manual\", \"nested\": {\"a\": 5}, \"list\": []}");
+            var filled = Fill("{\"mode\": \"manual\", \"nested\": {\"a\": 5}, \"list\": [], \"ratio\": 0.5}");
             Assert.Equal(5, filled["nested"]["a"]);
             Assert.Empty(filled["list"]);
+            Assert.Equal(0.5, filled["ratio"]);
             Assert.Equal(53, filled["port"]);
+
+            filled = Fill("{\"mode\": null, \"nested\": null}");
+            Assert.Equal(JTokenType.Null, filled["mode"].Type);
+            Assert.Equal(JTokenType.Null, filled["nested"].Type);
         }
 
         [Fact]

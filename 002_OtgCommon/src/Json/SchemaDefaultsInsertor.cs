@@ -151,16 +151,20 @@ namespace OtgCommon.Json
         {
             logger.Trace("+++ MergeDefaultsToObject()");
             
-            // Differing token types raise an error only when both sides exist; a null on either
-            // side is resolved by the checks below.
+            // Differing token types raise an error only when both sides exist; integer and float
+            // are both numbers, and a null on either side, or a JSON null in the data, is resolved
+            // by the checks below.
+            var numberTypes = new[] { JTokenType.Integer, JTokenType.Float };
             if (original?.Type != defaults?.Type &&
-                defaults != null && original != null)
+                defaults != null && original != null && original.Type != JTokenType.Null &&
+                !(numberTypes.Contains(original.Type) && numberTypes.Contains(defaults.Type)))
             {
                 throw new TypeDoNotMatchException(
                     $"Expect types of json object and default values to be the same, got {original.Type.ToString()} and {defaults.Type.ToString()}.", 
                     nameof(original));
             }
-            if (defaults == null)
+            // A JSON null given in the data is kept as the user's value.
+            if (defaults == null || original?.Type == JTokenType.Null)
             {
                 logger.Trace("defaults is NULL");
                 logger.Trace("--- MergeDefaultsToObject()");
@@ -374,7 +378,7 @@ namespace OtgCommon.Json
             JToken defaults = null;
             if (original.IsValid(schema.If))
             {
-                defaults = GetDefaults(schema.Then);
+                defaults = schema.Then == null ? null : GetDefaults(schema.Then);
             }
             else if (schema.Else != null)
             {

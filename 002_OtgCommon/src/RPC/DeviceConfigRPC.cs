@@ -79,10 +79,11 @@ namespace OtgCommon.RPC
             {
                 // The schema file is opened twice: once for the validating reader and once for
                 // default insertion, because each JsonTextReader can be read only once.
-                JSchema deviceResponseSchema = JSchema.Load(new JsonTextReader(new StreamReader(schemaPath)));
+                using JsonTextReader schemaFileReader = new JsonTextReader(new StreamReader(schemaPath));
+                JSchema deviceResponseSchema = JSchema.Load(schemaFileReader);
                 responseValidatedReader.Schema = deviceResponseSchema;
 
-                JsonTextReader schemaReader = new JsonTextReader(new StreamReader(schemaPath));
+                using JsonTextReader schemaReader = new JsonTextReader(new StreamReader(schemaPath));
                 JsonDeserializerWithDefaults jsonDeserializer = new JsonDeserializerWithDefaults();
                 // Validation happens while the default inserter reads the reply, so a schema
                 // violation surfaces as an exception from this call.
@@ -93,9 +94,9 @@ namespace OtgCommon.RPC
                 throw new FileNotFoundException($"Schema file not found at {schemaPath}." );
             }
 
-            // Assumes Result, Cfg, Runtime and Otg are present after defaults are applied; any of
-            // them missing throws NullReferenceException here.
-            if (deviceConfigResponse.Result.Cfg.Runtime.Otg.NCSIEchoResolver == null)
+            // An error reply is left to the caller's error check; otherwise assumes Result, Cfg,
+            // Runtime and Otg are present after defaults are applied.
+            if (deviceConfigResponse.Error == null && deviceConfigResponse.Result.Cfg.Runtime.Otg.NCSIEchoResolver == null)
             {
                 // Find the 'NCSIEchoResolver' under 'filters'
                 var otgConfig = deviceConfigResponse.Result.Cfg.Runtime.Otg;

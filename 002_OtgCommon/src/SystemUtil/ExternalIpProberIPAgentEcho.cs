@@ -21,7 +21,7 @@ namespace OtgCommon.SystemUtil
         public ExternalIPProberIPAgentEcho(string rpcURL)
         {
             // Only the host of the URL is kept; its scheme, port and path are replaced.
-            if (!Uri.TryCreate(rpcURL, UriKind.RelativeOrAbsolute, out var uri))
+            if (!Uri.TryCreate(rpcURL, UriKind.Absolute, out var uri))
             {
                 throw new ArgumentException(string.Format("Given server URL ('{0}') is not valid", rpcURL));
             }

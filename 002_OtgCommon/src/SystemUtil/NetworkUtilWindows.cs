@@ -17,7 +17,7 @@ namespace OtgCommon.SystemUtil
 
         public NetworkAdapterInformation[] GetNetworkAdapterInformation()
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {

@@ -28,8 +28,8 @@ namespace OtgCommon.SystemUtil
 
             try
             {
-                var managementSearcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-                var collection = managementSearcher?.Get();
+                using var managementSearcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+                using var collection = managementSearcher?.Get();
                 var items = collection?.Cast<ManagementBaseObject>();
                 var result = items?.FirstOrDefault();
                 username = (string)result?["UserName"];
@@ -168,16 +168,17 @@ namespace OtgCommon.SystemUtil
             {
                 ManagementScope scope = new ManagementScope($@"\\{"localhost"}\root\CIMV2", null);
                 scope.Connect();
-                // LogonType 3 is a network logon; the first user name found is kept, though the
-                // outer loop goes on over later sessions.
+                // LogonType 3 is a network logon; the first user name found is kept.
                 ObjectQuery query = new ObjectQuery("SELECT LogonId  FROM Win32_LogonSession Where LogonType=3");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-                foreach (ManagementObject queryObj in searcher.Get())
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                using var sessions = searcher.Get();
+                foreach (ManagementObject queryObj in sessions)
                 {
                     _logger.Debug("{0,-35} {1,-40}", "LogonId", queryObj["LogonId"]);
                     query = new ObjectQuery($@"Associators of {{Win32_LogonSession.LogonId={queryObj["LogonId"]}}} Where AssocClass=Win32_LoggedOnUser Role=Dependent");
-                    ManagementObjectSearcher querySearcher = new ManagementObjectSearcher(scope, query);
-                    foreach (ManagementBaseObject envVar in querySearcher.Get())
+                    using ManagementObjectSearcher querySearcher = new ManagementObjectSearcher(scope, query);
+                    using var users = querySearcher.Get();
+                    foreach (ManagementBaseObject envVar in users)
                     {
                         username = (string)((ManagementObject)envVar)["Name"];
                         if(username != null)
@@ -185,6 +186,10 @@ namespace OtgCommon.SystemUtil
                             _logger.Debug("Got username for RDP: {0}", username);
                             break;
                         }
+                    }
+                    if (username != null)
+                    {
+                        break;
                     }
                 }
             }
