@@ -12,7 +12,7 @@ work=$root/run
 mkdir -p "$work/tmp" "$work/CalriVo Cloud OTG/Unbound"
 cp "$stubs/uninstall.exe" "$work/CalriVo Cloud OTG/"
 cp "$stubs/unbound-control.exe" "$stubs/sample/service.conf.origin" "$work/CalriVo Cloud OTG/Unbound/"
-dotnet build "$root/001_ConfigurationGrabber" -v q -nologo > /dev/null
+dotnet build "$root/ConfigurationGrabber" -v q -nologo > /dev/null
 
 coproc server { exec python3 "$stubs/management_server.py" 0 "$reply" "$work"; }
 trap 'kill $server_PID $echo_pid 2> /dev/null' EXIT
@@ -23,7 +23,7 @@ echo "{\"rpc_url\": \"http://127.0.0.1:$port\", \"device_key\": \"sample-device-
 
 cd "$work"
 set +e
-PATH=$stubs:$PATH TMPDIR=$work/tmp dotnet "$root/001_ConfigurationGrabber/bin/Debug/net10.0/ConfigurationGrabber.dll" \
+PATH=$stubs:$PATH TMPDIR=$work/tmp dotnet "$root/ConfigurationGrabber/bin/Debug/net10.0/ConfigurationGrabber.dll" \
     master_config.json settings.json
 echo "exit code: $?"
 for file in settings.json "CalriVo Cloud OTG/Unbound/service.conf" "CalriVo Cloud OTG/Unbound/unbound-control.log"; do
