@@ -86,7 +86,6 @@ namespace ConfigurationGrabber.OTG
                 try
                 {
                     string domain = sd.Domain;
-                    string ip = sd.IP;
 
                     //if a user uses domain that doesn't have the prefix, add prefix
                     if (!domain.Contains("://")) { domain = "http://" + domain; }

@@ -159,8 +159,7 @@ namespace ConfigurationGrabber.Unbound
         /// </summary>
         internal async Task<bool> Serialize(string configFilePath, UnboundConfig uc)
         {
-            var lines = await File.ReadAllLinesAsync(configFilePath);
-            var content = lines.ToArray();
+            var content = await File.ReadAllLinesAsync(configFilePath);
 
             var hasUseSyslogLine = false;
             var hasLogQueriesLine = false;

@@ -96,9 +96,8 @@ namespace ConfigurationGrabber.Unbound
             using var service = new ServiceController("unbound");
             // StartPending counts as running so a start already in progress is not requested
             // again.
-            var running =  service.Status == ServiceControllerStatus.Running ||
+            return service.Status == ServiceControllerStatus.Running ||
                 service.Status == ServiceControllerStatus.StartPending;
-            return running;
         }
 
         public bool StartService()

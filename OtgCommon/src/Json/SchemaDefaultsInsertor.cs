@@ -302,7 +302,7 @@ namespace OtgCommon.Json
                 // instance being annotated, which means JSON objects are represented
                 // by JObject, JSON arrays are represented by JArray, etc...
                 throw new TypeDoNotMatchException(
-                    $"expect {"Default"} to be a JSON array (JArray), got: {schema.Default.Type.ToString()}", 
+                    $"expect Default to be a JSON array (JArray), got: {schema.Default.Type.ToString()}", 
                     nameof(schema));
             }
             
@@ -323,14 +323,10 @@ namespace OtgCommon.Json
             if (schema.Default != null && !(schema.Default is JObject))
             {
                 throw new TypeDoNotMatchException(
-                    $"expect {"Default"} to be a JSON object (JObject), got: {schema.Default.Type.ToString()}", 
+                    $"expect Default to be a JSON object (JObject), got: {schema.Default.Type.ToString()}", 
                     nameof(schema));
             }
-            JToken defaults = null;
-            if (schema.Default != null)
-            {
-                defaults = schema.Default;
-            }
+            JToken defaults = schema.Default;
             
             bool canBeNull = true;
             JToken memberDefaults = new JObject();

@@ -51,10 +51,8 @@ namespace OtgCommon.RPC
         /// <returns>device config</returns>
         public async Task<DeviceConfig> DoRequest()
         {
-            string responseText = null;
-            responseText = await GetRpcResponseText();
-            DeviceConfigResponse deserializedConfig = null;
-            deserializedConfig = ParseAndValidateRpcResponse(responseText);
+            string responseText = await GetRpcResponseText();
+            DeviceConfigResponse deserializedConfig = ParseAndValidateRpcResponse(responseText);
             // A reply with an error object still passes through schema validation and default
             // insertion before this check.
             if (deserializedConfig.Error != null)

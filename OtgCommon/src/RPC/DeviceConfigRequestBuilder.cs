@@ -49,15 +49,14 @@ namespace OtgCommon.RPC
             DeviceConfigRequest.Parameters.UserParam userParam = null;
             var userUtil = _factory.GetUserUtil();
 
-            var upn = _upn;
             // The user node is sent only when a UPN was given; its name is the current user
             // without the domain prefix.
-            if(upn != null)
+            if(_upn != null)
             {
                 var myname = userUtil.GetCurrentUsername()?.Split('\\').Last();
                 userParam = new DeviceConfigRequest.Parameters.UserParam()
                 {
-                    Email = upn,
+                    Email = _upn,
                     Name = myname
                 };
             }

@@ -34,7 +34,7 @@ namespace OtgCommon.SystemUtil
                 return;
             }
             bool isValid = Uri.TryCreate(queryServer, UriKind.Absolute, out var uri);
-            dnsServer = isValid==true ? uri.DnsSafeHost : queryServer;
+            dnsServer = isValid ? uri.DnsSafeHost : queryServer;
 
             uriHostNameType = Uri.CheckHostName(dnsServer);
 

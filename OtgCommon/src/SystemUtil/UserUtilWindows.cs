@@ -166,7 +166,7 @@ namespace OtgCommon.SystemUtil
             string username = null;
             try
             {
-                ManagementScope scope = new ManagementScope($@"\\{"localhost"}\root\CIMV2", null);
+                ManagementScope scope = new ManagementScope(@"\\localhost\root\CIMV2", null);
                 scope.Connect();
                 // LogonType 3 is a network logon; the first user name found is kept.
                 ObjectQuery query = new ObjectQuery("SELECT LogonId  FROM Win32_LogonSession Where LogonType=3");
@@ -178,9 +178,9 @@ namespace OtgCommon.SystemUtil
                     query = new ObjectQuery($@"Associators of {{Win32_LogonSession.LogonId={queryObj["LogonId"]}}} Where AssocClass=Win32_LoggedOnUser Role=Dependent");
                     using ManagementObjectSearcher querySearcher = new ManagementObjectSearcher(scope, query);
                     using var users = querySearcher.Get();
-                    foreach (ManagementBaseObject envVar in users)
+                    foreach (ManagementBaseObject user in users)
                     {
-                        username = (string)((ManagementObject)envVar)["Name"];
+                        username = (string)user["Name"];
                         if(username != null)
                         {
                             _logger.Debug("Got username for RDP: {0}", username);
