@@ -168,8 +168,8 @@ namespace ConfigurationGrabber.OTG
         {
             RuleUtil ru = new RuleUtil();
 
-            IPAddress externalIp = null;
-            if (!IPAddress.TryParse(externalIP, out externalIp))
+            IPAddress externalAddress = null;
+            if (!IPAddress.TryParse(externalIP, out externalAddress))
             {
                 _logger.Warn("Cannot parse external IP {0} into IP address.", externalIP);
             }
@@ -178,7 +178,7 @@ namespace ConfigurationGrabber.OTG
             // Deferred query: the Count below and the loop each evaluate IsRuleMatch again.
             IEnumerable<DeviceConfig.Filter> filters = (from f in deviceConfig.Filters
                                                         where f.ResolveAs != null &&
-                                                                ru.IsRuleMatch(externalIp, f.Rule)
+                                                                ru.IsRuleMatch(externalAddress, f.Rule)
                                                         select f);
             _logger.Debug("Got {0} valid filters.", filters.Count());
 

@@ -20,7 +20,7 @@ namespace ConfigurationGrabber.Unbound
         private static ILogger _logger = LogManager.GetCurrentClassLogger();
         private string _unboundConfigFilePath;
         private string _unboundConfigOriginalFilePath;
-        private const string PATH_TO_UNBOUND_CONFIG_SUMMARY = "unbound_config_summary";
+        private const string UNBOUND_CONFIG_SUMMARY_FILENAME = "unbound_config_summary";
         public string unboundConfigurationFilename = "service.conf";
         public string unboundConfigurationOriginalFilename = "service.conf.origin";
 
@@ -79,7 +79,7 @@ namespace ConfigurationGrabber.Unbound
             {
                 // OpenWrite does not truncate, so a shorter new summary can leave bytes of the old
                 // one after the fourth line.
-                using (var stream = File.OpenWrite(Path.Join(Path.GetTempPath(), PATH_TO_UNBOUND_CONFIG_SUMMARY)))
+                using (var stream = File.OpenWrite(Path.Join(Path.GetTempPath(), UNBOUND_CONFIG_SUMMARY_FILENAME)))
                 {
                     using (var sw = new StreamWriter(stream))
                     {
@@ -104,7 +104,7 @@ namespace ConfigurationGrabber.Unbound
         {
             try
             {
-                var path = Path.Join(Path.GetTempPath(), PATH_TO_UNBOUND_CONFIG_SUMMARY);
+                var path = Path.Join(Path.GetTempPath(), UNBOUND_CONFIG_SUMMARY_FILENAME);
                 if (!File.Exists(path))
                 {
                     _logger.Info($"unbound config summary file not found.");

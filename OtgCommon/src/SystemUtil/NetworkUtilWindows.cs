@@ -53,9 +53,9 @@ namespace OtgCommon.SystemUtil
                 var line = process.StandardOutput.ReadLine();
                 logger.Trace("Processing line: {0}", line);
 
-                var discription = ExtractAdapterDescription(line);
+                var description = ExtractAdapterDescription(line);
                 
-                if (discription != null)
+                if (description != null)
                 {
                     // The starting placeholder has no description, so it is never added to the
                     // result.
@@ -68,7 +68,7 @@ namespace OtgCommon.SystemUtil
                     working = new NetworkAdapterInformation
                     {
                         Enabled = true,
-                        Description = discription,
+                        Description = description,
                     };
                     continue;
                 }
@@ -97,7 +97,7 @@ namespace OtgCommon.SystemUtil
 
             } // end of each line.
 
-            // the last discription
+            // the last description
             if (working.Description != null)
             {
                 result.Add(working);
