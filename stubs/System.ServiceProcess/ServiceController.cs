@@ -1,7 +1,6 @@
 // A stand-in for the Windows service control manager (System.ServiceProcess), compiled into
 // ConfigurationGrabber on builds that are not on Windows. A service's state is a file in the
 // temporary folder, so it lasts between runs; there is no real service behind it.
-using System;
 using System.IO;
 
 namespace System.ServiceProcess

@@ -1,6 +1,4 @@
-using ConfigurationGrabber.OTG;
 using NLog;
-using OtgCommon.Exceptions;
 using OtgCommon.JsonObjects;
 using System;
 using System.Collections.Generic;

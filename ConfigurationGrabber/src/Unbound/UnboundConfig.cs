@@ -1,4 +1,3 @@
-using ConfigurationGrabber.Unbound;
 using System.Collections.Generic;
 
 namespace ConfigurationGrabber.Unbound

@@ -1,9 +1,7 @@
 using NLog;
-using NLog.Config;
 using OtgCommon.SystemUtil;
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;

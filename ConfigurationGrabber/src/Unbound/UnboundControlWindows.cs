@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using NLog;
 using System.ServiceProcess;
 using System.IO;
 using OtgCommon.Exceptions;

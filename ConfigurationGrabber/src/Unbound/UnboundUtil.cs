@@ -1,6 +1,4 @@
-using System;
 using System.Text;
-using ConfigurationGrabber;
 using NLog;
 
 namespace ConfigurationGrabber.Unbound

@@ -1,17 +1,10 @@
-using System;
-using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Schema;
-using NLog;
-using NLog.Fluent;
-using NLog.Targets;
 using OtgCommon.Json;
 using OtgCommon.JsonObjects;
 using OtgCommon.SystemUtil;

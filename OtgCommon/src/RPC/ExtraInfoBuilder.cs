@@ -1,6 +1,4 @@
 using System;
-using System.Net.NetworkInformation;
-using NLog;
 using OtgCommon.JsonObjects;
 using OtgCommon.SystemUtil;
 

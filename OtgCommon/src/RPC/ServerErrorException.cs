@@ -1,4 +1,3 @@
-using System;
 namespace OtgCommon.RPC
 {
     /// <summary>

@@ -1,9 +1,7 @@
 using OtgCommon.JsonObjects;
 using NLog;
-using System;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using System.Linq;
 using System.Collections.Generic;
 
 namespace OtgCommon.SystemUtil
