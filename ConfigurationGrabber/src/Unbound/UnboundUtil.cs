@@ -45,13 +45,13 @@ namespace ConfigurationGrabber.Unbound
                 logger.Warn("location tag is too long ({0}).", locationTag.Length);
                 locationTag = locationTag.Substring(0, 64);
             }
-                foreach (char c in locationTag)
-                {
-                    // Each character is written as its code in hex, for example "A" gives "41";
-                    // a code above 0xFF is written as "?" so it too takes two digits.
-                    sb.AppendFormat("{0:x2}", (int)(c > 0xFF ? '?' : c));
-                }
-            
+            foreach (char c in locationTag)
+            {
+                // Each character is written as its code in hex, for example "A" gives "41";
+                // a code above 0xFF is written as "?" so it too takes two digits.
+                sb.AppendFormat("{0:x2}", (int)(c > 0xFF ? '?' : c));
+            }
+
             // Pads with "00" pairs so the location part is always 128 characters.
             for (var i = locationTag.Length; i < 64; ++i)
             {
